@@ -1,0 +1,120 @@
+/*
+ * The host's side for the tests: one process loads the mod once, as the game does, and every test
+ * builds its scene from host parts and steps frames. The mod caches in statics, so tests run one
+ * at a time and each clears the objects it made.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using RoR2;
+using RoR2.ContentManagement;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TojiMod.Tests
+{
+    internal static class Game
+    {
+        internal static readonly StringBuilder Log = new StringBuilder();
+        internal static readonly Plugin Plugin;
+        internal static readonly SurvivorDef Survivor;
+        internal static readonly ContentPack Pack;
+        static readonly List<GameObject> made = new List<GameObject>();
+
+        static Game()
+        {
+            System.Console.SetOut(new Tee(System.Console.Out));
+            Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+            ContentManager.LoadContent();
+            Pack = ContentManager.loadedContentPacks.Single(pack => pack.identifier == "shadow.tojisurvivor");
+            Survivor = Pack.survivorDefs.Single();
+        }
+
+        internal static string Folder => Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
+
+        internal static T Keep<T>(T made) where T : UnityEngine.Object
+        {
+            Game.made.Add(made as GameObject ?? (made as Component).gameObject);
+            return made;
+        }
+
+        /// <summary>
+        /// The survivor's body at a place, standing on the ground unless told otherwise.
+        /// </summary>
+        internal static CharacterBody Spawn(Vector3 position, bool grounded = true)
+        {
+            GameObject body = Keep(UnityEngine.Object.Instantiate(Survivor.bodyPrefab));
+            body.transform.position = position;
+            body.GetComponent<CharacterMotor>().isGrounded = grounded;
+            Steps(1);
+            return body.GetComponent<CharacterBody>();
+        }
+
+        /// <summary>
+        /// An enemy made from the host's own body prefab, on the monster team.
+        /// </summary>
+        internal static CharacterBody Enemy(Vector3 position)
+        {
+            GameObject prefab = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoBody.prefab").Result;
+            GameObject enemy = Keep(UnityEngine.Object.Instantiate(prefab));
+            enemy.transform.position = position;
+            enemy.GetComponent<TeamComponent>().teamIndex = TeamIndex.Monster;
+            return enemy.GetComponent<CharacterBody>();
+        }
+
+        /// <summary>
+        /// A box of world geometry.
+        /// </summary>
+        internal static BoxCollider Block(Vector3 centre, Vector3 size)
+        {
+            GameObject block = Keep(new GameObject("World block") { layer = LayerIndex.world.intVal });
+            block.transform.position = centre;
+            BoxCollider box = block.AddComponent<BoxCollider>();
+            box.size = size;
+            return box;
+        }
+
+        internal static void Steps(int frames)
+        {
+            for (int i = 0; i < frames; i++) Application.Step();
+        }
+
+        /// <summary>
+        /// Destroys what the test made, in the next frame.
+        /// </summary>
+        internal static void Clear()
+        {
+            foreach (GameObject gone in made) UnityEngine.Object.Destroy(gone);
+            made.Clear();
+            Steps(1);
+        }
+
+        internal static Transform Bone(GameObject owner, string name)
+        {
+            return owner.GetComponentsInChildren<Transform>(true).First(bone => bone.name == name && bone.IsChildOf(owner.GetComponentInChildren<Rig>(true).transform));
+        }
+
+        sealed class Tee : TextWriter
+        {
+            readonly TextWriter inner;
+
+            internal Tee(TextWriter inner)
+            {
+                this.inner = inner;
+            }
+
+            public override Encoding Encoding => inner.Encoding;
+
+            public override void Write(char value)
+            {
+                inner.Write(value);
+                lock (Log) Log.Append(value);
+            }
+        }
+    }
+}
