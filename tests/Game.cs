@@ -26,9 +26,20 @@ namespace TojiMod.Tests
         internal static readonly ContentPack Pack;
         static readonly List<GameObject> made = new List<GameObject>();
 
+        /// <summary>
+        /// Every sound is replaced by a steady tone before the first one is loaded, so what is
+        /// played can be measured; the shipped placeholders are silent.
+        /// </summary>
+        internal const short Tone = 12000;
+        internal const int ToneLength = 64;
+
         static Game()
         {
             System.Console.SetOut(new Tee(System.Console.Out));
+            byte[] wave = new byte[44 + 2 * ToneLength];
+            for (int i = 44; i < wave.Length; i += 2) BitConverter.GetBytes(Tone).CopyTo(wave, i);
+            foreach (string sound in new[] { "silk-steel", "chain-catch", "cloud-break", "staff-draw", "katana-contact", "katana-air" })
+                File.WriteAllBytes(Path.Combine(Folder, sound + ".wav"), wave);
             Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
             ContentManager.LoadContent();
             Pack = ContentManager.loadedContentPacks.Single(pack => pack.identifier == "shadow.tojisurvivor");
