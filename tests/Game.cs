@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using RoR2;
 using RoR2.ContentManagement;
@@ -40,10 +41,32 @@ namespace TojiMod.Tests
             for (int i = 44; i < wave.Length; i += 2) BitConverter.GetBytes(Tone).CopyTo(wave, i);
             foreach (string sound in new[] { "silk-steel", "chain-catch", "cloud-break", "staff-draw", "katana-contact", "katana-air" })
                 File.WriteAllBytes(Path.Combine(Folder, sound + ".wav"), wave);
+            setenv("WAVEOUT_FILE", Played, 1);
             Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
             ContentManager.LoadContent();
             Pack = ContentManager.loadedContentPacks.Single(pack => pack.identifier == "shadow.tojisurvivor");
             Survivor = Pack.survivorDefs.Single();
+        }
+
+        /// <summary>
+        /// The device stand-in reads WAVEOUT_FILE from the process environment at each write.
+        /// </summary>
+        [DllImport("libc")]
+        static extern int setenv(string name, string value, int overwrite);
+
+        static readonly string Played = Path.GetTempFileName();
+
+        /// <summary>
+        /// The stereo samples written to the sound device while the action runs.
+        /// </summary>
+        internal static short[] Sound(Action play)
+        {
+            File.WriteAllBytes(Played, new byte[0]);
+            play();
+            byte[] bytes = File.ReadAllBytes(Played);
+            short[] samples = new short[bytes.Length / 2];
+            Buffer.BlockCopy(bytes, 0, samples, 0, bytes.Length);
+            return samples;
         }
 
         internal static string Folder => Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
@@ -93,6 +116,18 @@ namespace TojiMod.Tests
         internal static void Steps(int frames)
         {
             for (int i = 0; i < frames; i++) Application.Step();
+        }
+
+        /// <summary>
+        /// Steps until the condition holds, failing after max frames.
+        /// </summary>
+        internal static void StepUntil(Func<bool> done, int max = 300)
+        {
+            for (int frame = 0; !done(); frame++)
+            {
+                Assert.True(frame < max, "still waiting after " + max + " frames");
+                Application.Step();
+            }
         }
 
         /// <summary>
