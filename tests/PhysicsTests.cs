@@ -68,7 +68,7 @@ namespace TojiMod.Tests
             Assert.Equal(11.6f, before.z, 1);
             enemy.transform.position += new Vector3(3, 0, 0);
             Game.Steps(1);
-            Assert.Equal(before + new Vector3(3, 0, 0), tip.position);
+            Assert.True(before + new Vector3(3, 0, 0) == tip.position);
 
             // Aimed at nothing, it ends at 0.22 s.
             CharacterBody miss = Game.Spawn(new Vector3(30, 1, 0));

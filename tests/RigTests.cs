@@ -49,5 +49,70 @@ namespace TojiMod.Tests
             Game.Steps(20);
             Assert.NotEqual(sway, torso.localRotation);
         }
+
+        static float Turn(Quaternion a, Quaternion b)
+        {
+            float dot = Math.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w);
+            return 2 * (float)Math.Acos(Math.Min(1, dot)) * 180 / (float)Math.PI;
+        }
+
+        /// <summary>
+        /// How far the right thigh turns over a second of running at a speed.
+        /// </summary>
+        static float Stride(CharacterBody body, float speed, bool sprint)
+        {
+            body.isSprinting = sprint;
+            body.characterMotor.velocity = new Vector3(0, 0, speed);
+            Transform thigh = Game.Bone(body.gameObject, "thigh1"), hips = Game.Bone(body.gameObject, "hips");
+            Game.Steps(20);
+            float turned = 0;
+            for (int frame = 0; frame < 50; frame++)
+            {
+                Quaternion before = thigh.localRotation;
+                Vector3 height = hips.localPosition;
+                Game.Steps(1);
+                Assert.NotEqual(height, hips.localPosition);
+                turned += Turn(before, thigh.localRotation);
+            }
+            return turned;
+        }
+
+        [Fact]
+        public void RunningCyclesTheLegsAndCutsDrawAndSheatheTheKatana()
+        {
+            CharacterBody body = Game.Spawn(new Vector3(0, 1, 0));
+            body.inputBank.moveVector = Vector3.forward;
+            float run = Stride(body, 5, false);
+            Assert.True(run > 100);
+            Assert.True(Stride(body, 10, true) > run * 1.3f);
+            body.characterMotor.velocity = Vector3.zero;
+            body.inputBank.moveVector = Vector3.zero;
+            Game.Steps(30);
+
+            // The cut draws the blade out of the sheath's mouth and swings it; afterwards it
+            // recovers into the sheath and the drawn katana is hidden again.
+            Transform katana = Game.Bone(body.gameObject, "katana"), sheath = Game.Bone(body.gameObject, "sheath");
+            Func<float> gap = () => Vector3.Distance(katana.position + katana.up * .043f, sheath.position + sheath.up * .02f);
+            Assert.False(katana.gameObject.activeSelf);
+            body.inputBank.skill1.down = true;
+            Game.Steps(1);
+            body.inputBank.skill1.down = false;
+            Assert.True(katana.gameObject.activeSelf);
+            Assert.True(gap() < .05f);
+            float widest = 0;
+            Vector3 blade = katana.up;
+            float swung = 0;
+            for (int frame = 0; frame < 14; frame++)
+            {
+                Game.Steps(1);
+                widest = Math.Max(widest, gap());
+                swung = Math.Max(swung, (float)(Math.Acos(Math.Min(1, Vector3.Dot(blade, katana.up))) * 180 / Math.PI));
+            }
+            Assert.True(widest > .77f);
+            Assert.True(swung > 60);
+            Game.Steps(10);
+            Assert.True(katana.gameObject.activeSelf);
+            Game.StepUntil(() => !katana.gameObject.activeSelf, 30);
+        }
     }
 }
