@@ -86,7 +86,7 @@ namespace RoR2.ContentManagement
 
     public class LoadStaticContentAsyncArgs
     {
-        public float progress { get; private set; }
+        internal float progress { get; private set; }
         public void ReportProgress(float progress) => this.progress = progress;
     }
 
@@ -98,13 +98,13 @@ namespace RoR2.ContentManagement
         }
 
         public ContentPack output { get; }
-        public float progress { get; private set; }
+        internal float progress { get; private set; }
         public void ReportProgress(float progress) => this.progress = progress;
     }
 
     public class FinalizeAsyncArgs
     {
-        public float progress { get; private set; }
+        internal float progress { get; private set; }
         public void ReportProgress(float progress) => this.progress = progress;
     }
 }
@@ -129,8 +129,8 @@ namespace RoR2
                 this.isFolder = isFolder;
             }
 
-            public string name { get; }
-            public bool isFolder { get; }
+            internal string name { get; }
+            internal bool isFolder { get; }
         }
     }
 

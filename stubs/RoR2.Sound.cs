@@ -20,7 +20,7 @@ namespace RoR2.ConVar
             this.value = value;
         }
 
-        public string name { get; }
+        internal string name { get; }
         public string GetString() => value;
         public void SetString(string newValue) => value = newValue;
     }

@@ -16,13 +16,6 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus
-    {
-        None,
-        Succeeded,
-        Failed
-    }
-
     /// <summary>
     /// Always finished: as an enumerator it has nothing left to wait for.
     /// </summary>
@@ -34,8 +27,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         }
 
         public TObject Result { get; }
-        public bool IsDone => true;
-        public AsyncOperationStatus Status => AsyncOperationStatus.Succeeded;
         object IEnumerator.Current => null;
         bool IEnumerator.MoveNext() => false;
 

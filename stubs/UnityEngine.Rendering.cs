@@ -61,7 +61,7 @@ namespace UnityEngine
             this.shader = shader;
         }
 
-        public Shader shader { get; }
+        internal Shader shader { get; }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Color color { get => properties.TryGetValue("_Color", out object value) ? (Color)value : Color.white; set => SetColor("_Color", value); }
 
@@ -140,8 +140,8 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
+        internal Texture2D texture { get; private set; }
+        internal Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
@@ -158,7 +158,7 @@ namespace UnityEngine
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
         public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
-        public Bounds bounds { get; private set; }
+        internal Bounds bounds { get; private set; }
 
         /// <summary>
         /// Refuses indices outside the vertex array, as the engine does.
@@ -262,7 +262,6 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 position) => positions[index] = position;
-        public Vector3 GetPosition(int index) => positions[index];
     }
 
     public sealed class Light : Behaviour
@@ -288,8 +287,8 @@ namespace UnityEngine
         Color tint = Color.white;
         bool looping = true, emitting = true;
 
-        public bool isPlaying { get; private set; } = true;
-        public int particleCount { get; private set; }
+        internal bool isPlaying { get; private set; } = true;
+        internal int particleCount { get; private set; }
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
 
