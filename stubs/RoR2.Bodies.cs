@@ -209,7 +209,14 @@ namespace RoR2
     {
         public HealthComponent healthComponent;
 
-        public TeamIndex teamIndex => healthComponent && healthComponent.GetComponent<TeamComponent>() ? healthComponent.GetComponent<TeamComponent>().teamIndex : TeamIndex.None;
+        public TeamIndex teamIndex
+        {
+            get
+            {
+                TeamComponent team = healthComponent ? healthComponent.GetComponent<TeamComponent>() : null;
+                return team ? team.teamIndex : TeamIndex.None;
+            }
+        }
     }
 
     public class ModelLocator : MonoBehaviour

@@ -145,12 +145,15 @@ namespace RoR2
             foreach (RaycastHit hit in Physics.SphereCastAll(origin, radius, aimVector, maxDistance, stopperMask | LayerIndex.entityPrecise.mask).OrderBy(hit => hit.distance))
             {
                 HurtBox box = hit.collider.GetComponent<HurtBox>();
-                if (box && box.healthComponent && box.healthComponent.gameObject != owner && FriendlyFireManager.ShouldDirectHitProceed(box.healthComponent, ownerTeam))
+                if (box && box.healthComponent)
                 {
-                    box.healthComponent.TakeDamage(damage * (isCrit ? 2 : 1), owner);
-                    return;
+                    if (box.healthComponent.gameObject == owner) continue;
+                    if (FriendlyFireManager.ShouldDirectHitProceed(box.healthComponent, ownerTeam))
+                    {
+                        box.healthComponent.TakeDamage(damage * (isCrit ? 2 : 1), owner);
+                        return;
+                    }
                 }
-                if (box && box.healthComponent && box.healthComponent.gameObject == owner) continue;
                 if ((stopperMask & (1 << hit.collider.gameObject.layer)) != 0) return;
             }
         }

@@ -6,6 +6,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using RoR2.ContentManagement;
 using RoR2.Skills;
 using UnityEngine;
@@ -75,12 +76,12 @@ namespace RoR2.ContentManagement
         /// </summary>
         public static void Copy(ContentPack src, ContentPack dest)
         {
-            dest.skillDefs.Add(new List<SkillDef>(src.skillDefs).ToArray());
-            dest.skillFamilies.Add(new List<SkillFamily>(src.skillFamilies).ToArray());
-            dest.buffDefs.Add(new List<BuffDef>(src.buffDefs).ToArray());
-            dest.entityStateTypes.Add(new List<Type>(src.entityStateTypes).ToArray());
-            dest.bodyPrefabs.Add(new List<GameObject>(src.bodyPrefabs).ToArray());
-            dest.survivorDefs.Add(new List<SurvivorDef>(src.survivorDefs).ToArray());
+            dest.skillDefs.Add(src.skillDefs.ToArray());
+            dest.skillFamilies.Add(src.skillFamilies.ToArray());
+            dest.buffDefs.Add(src.buffDefs.ToArray());
+            dest.entityStateTypes.Add(src.entityStateTypes.ToArray());
+            dest.bodyPrefabs.Add(src.bodyPrefabs.ToArray());
+            dest.survivorDefs.Add(src.survivorDefs.ToArray());
         }
     }
 

@@ -122,7 +122,9 @@ namespace RoR2
             nextState = newNextState;
         }
 
-        public void SetNextStateToMain() => SetNextState((EntityState)Activator.CreateInstance(mainStateType.stateType));
+        public void SetNextStateToMain() => SetNextState(MainState());
+
+        EntityState MainState() => (EntityState)Activator.CreateInstance(mainStateType.stateType);
 
         public bool SetInterruptState(EntityState newNextState, InterruptPriority priority)
         {
@@ -143,7 +145,7 @@ namespace RoR2
 
         void Start()
         {
-            if (state == null) SetState((EntityState)Activator.CreateInstance(mainStateType.stateType));
+            if (state == null) SetState(MainState());
         }
 
         void FixedUpdate()

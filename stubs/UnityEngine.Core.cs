@@ -204,19 +204,16 @@ namespace UnityEngine
     public sealed class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
-        Vector3 position0, scale0 = new Vector3(1, 1, 1);
-        Quaternion rotation0 = Quaternion.identity;
-
         public Transform parent { get; private set; }
-        public Vector3 localPosition { get => position0; set => position0 = value; }
-        public Quaternion localRotation { get => rotation0; set => rotation0 = value; }
-        public Vector3 localScale { get => scale0; set => scale0 = value; }
+        public Vector3 localPosition { get; set; }
+        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        public Vector3 localScale { get; set; } = new Vector3(1, 1, 1);
 
         public Matrix4x4 localToWorldMatrix
         {
             get
             {
-                Matrix4x4 local = Matrix4x4.TRS(position0, rotation0, scale0);
+                Matrix4x4 local = Matrix4x4.TRS(localPosition, localRotation, localScale);
                 return parent == null ? local : parent.localToWorldMatrix * local;
             }
         }
@@ -225,14 +222,14 @@ namespace UnityEngine
 
         public Vector3 position
         {
-            get => parent == null ? position0 : parent.TransformPoint(position0);
-            set => position0 = parent == null ? value : parent.InverseTransformPoint(value);
+            get => parent == null ? localPosition : parent.TransformPoint(localPosition);
+            set => localPosition = parent == null ? value : parent.InverseTransformPoint(value);
         }
 
         public Quaternion rotation
         {
-            get => parent == null ? rotation0 : parent.rotation * rotation0;
-            set => rotation0 = parent == null ? value : Quaternion.Inverse(parent.rotation) * value;
+            get => parent == null ? localRotation : parent.rotation * localRotation;
+            set => localRotation = parent == null ? value : Quaternion.Inverse(parent.rotation) * value;
         }
 
         public Vector3 right => rotation * Vector3.right;
@@ -392,11 +389,14 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float fixedTime { get; internal set; }
+        public static float fixedTime => time;
         public static float deltaTime { get; internal set; }
         public static float fixedDeltaTime => 0.02f;
         public static int frameCount { get; internal set; }
-        internal static float realtimeSinceStartup { get; set; }
+        /// <summary>
+        /// Time runs at scale 1, so real time is game time.
+        /// </summary>
+        internal static float realtimeSinceStartup => time;
     }
 
     public static class Debug
@@ -421,8 +421,6 @@ namespace UnityEngine
             Time.frameCount++;
             Time.deltaTime = Time.fixedDeltaTime;
             Time.time += Time.fixedDeltaTime;
-            Time.fixedTime += Time.fixedDeltaTime;
-            Time.realtimeSinceStartup += Time.fixedDeltaTime;
             List<Behaviour> live = Loop.Components().OfType<Behaviour>().ToList();
             foreach (Behaviour behaviour in live)
             {
@@ -509,8 +507,9 @@ namespace UnityEngine
 
         internal static void DestroyDue()
         {
-            List<KeyValuePair<Object, float>> due = pending.Where(entry => entry.Value <= Time.time + 1e-4f).ToList();
-            pending.RemoveAll(entry => due.Contains(entry));
+            Predicate<KeyValuePair<Object, float>> isDue = entry => entry.Value <= Time.time + 1e-4f;
+            List<KeyValuePair<Object, float>> due = pending.FindAll(isDue);
+            pending.RemoveAll(isDue);
             foreach (KeyValuePair<Object, float> entry in due)
                 if (entry.Key) entry.Key.DestroyNow();
         }
@@ -585,11 +584,11 @@ namespace UnityEngine
         /// </summary>
         static void CopyFields(object from, object to, Dictionary<Object, Object> map)
         {
-            for (Type type = from.GetType(); type != typeof(Object) && type != null; type = type.BaseType)
+            // The engine's own bookkeeping in Component, Behaviour and MonoBehaviour is not copied.
+            for (Type type = from.GetType(); type != typeof(Object) && type != typeof(Component) && type != typeof(Behaviour) && type != typeof(MonoBehaviour); type = type.BaseType)
             {
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (type == typeof(Component) || type == typeof(Behaviour) || type == typeof(MonoBehaviour)) continue;
                     Type kind = field.FieldType;
                     object value = field.GetValue(from);
                     if (kind.IsValueType || kind == typeof(string) || kind == typeof(Type)) field.SetValue(to, value);

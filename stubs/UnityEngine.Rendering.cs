@@ -68,7 +68,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => properties[name] = value;
         public void SetFloat(string name, float value) => properties[name] = value;
         public void SetTexture(string name, Texture value) => properties[name] = value;
-        internal float GetFloat(string name) => properties.TryGetValue(name, out object value) ? (float)value : 0;
         internal Texture GetTexture(string name) => properties.TryGetValue(name, out object value) ? (Texture)value : null;
     }
 
@@ -102,7 +101,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        internal Color GetPixel(int x, int y) => pixels[y * width + x];
 
         public void Apply()
         {

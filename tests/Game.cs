@@ -140,6 +140,13 @@ namespace TojiMod.Tests
             Steps(1);
         }
 
+        /// <summary>
+        /// The body's machine that runs the moves.
+        /// </summary>
+        internal static EntityStateMachine Weapon(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Weapon");
+
+        internal static Rig RigOf(CharacterBody body) => body.modelLocator.modelTransform.GetComponent<Rig>();
+
         internal static Transform Bone(GameObject owner, string name)
         {
             return owner.GetComponentsInChildren<Transform>(true).First(bone => bone.name == name && bone.IsChildOf(owner.GetComponentInChildren<Rig>(true).transform));

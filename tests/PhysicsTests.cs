@@ -18,13 +18,24 @@ namespace TojiMod.Tests
 
         public void Dispose() => Game.Clear();
 
-        static EntityStateMachine Weapon(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Weapon");
-
         static CharacterBody Target(Vector3 position)
         {
             CharacterBody enemy = Game.Enemy(position);
             enemy.healthComponent.health = 10000;
             return enemy;
+        }
+
+        /// <summary>
+        /// Holds skill4 with the charged draw picked until its state has aged 0.58 s, then lets go,
+        /// so the draw is released at 0.6 s.
+        /// </summary>
+        static void HoldDraw(CharacterBody body)
+        {
+            body.skillLocator.special.variantIndex = 1;
+            body.inputBank.skill4.down = true;
+            Game.Steps(29);
+            Assert.IsType<ChargeDraw>(Game.Weapon(body).state);
+            body.inputBank.skill4.down = false;
         }
 
         static float Taken(CharacterBody enemy) => 10000 - enemy.healthComponent.health;
@@ -36,7 +47,7 @@ namespace TojiMod.Tests
             CharacterBody enemy = Target(new Vector3(0, 1, 12));
             toji.inputBank.skill2.down = true;
             Game.Steps(4);
-            Hook hook = Assert.IsType<Hook>(Weapon(toji).state);
+            Hook hook = Assert.IsType<Hook>(Game.Weapon(toji).state);
             Assert.Equal(0, Taken(enemy));
             Game.Steps(2);
             Assert.Equal(12 * 24, Taken(enemy), 2);
@@ -61,7 +72,7 @@ namespace TojiMod.Tests
             copy.hasEffectiveAuthority = false;
             Hook remote = new Hook();
             remote.OnDeserialize(new NetworkReader(writer.ToArray()));
-            Weapon(copy).SetNextState(remote);
+            Game.Weapon(copy).SetNextState(remote);
             Game.Steps(8);
             Transform tip = UnityEngine.Object.FindObjectOfType<Chain>().GetComponentsInChildren<Transform>(true).Single(part => part.name.StartsWith("spear"));
             Vector3 before = tip.position;
@@ -75,9 +86,9 @@ namespace TojiMod.Tests
             miss.inputBank.aimDirection = Vector3.up;
             miss.inputBank.skill2.down = true;
             Game.Steps(11);
-            Assert.IsType<Hook>(Weapon(miss).state);
+            Assert.IsType<Hook>(Game.Weapon(miss).state);
             Game.Steps(2);
-            Assert.IsType<Idle>(Weapon(miss).state);
+            Assert.IsType<Idle>(Game.Weapon(miss).state);
         }
 
         [Fact]
@@ -116,13 +127,9 @@ namespace TojiMod.Tests
         {
             CharacterBody toji = Game.Spawn(new Vector3(0, 1, 0));
             CharacterBody enemy = Target(new Vector3(1, 1, 5));
-            toji.skillLocator.special.variantIndex = 1;
-            toji.inputBank.skill4.down = true;
-            Game.Steps(29);
-            Assert.IsType<ChargeDraw>(Weapon(toji).state);
-            toji.inputBank.skill4.down = false;
+            HoldDraw(toji);
             Game.Steps(2);
-            ReleaseDraw draw = Assert.IsType<ReleaseDraw>(Weapon(toji).state);
+            ReleaseDraw draw = Assert.IsType<ReleaseDraw>(Game.Weapon(toji).state);
             Game.Steps(5);
             // Released at 0.6 s: charge 0.5, a 16.5x blast halfway along a 10 m draw.
             Assert.Equal(16.5f * 24, Taken(enemy), 1);
@@ -137,10 +144,7 @@ namespace TojiMod.Tests
             // A wall 7.5 ahead of the capsule's centre stops it 0.035 short.
             CharacterBody walled = Game.Spawn(new Vector3(50, 1, 0));
             Game.Block(new Vector3(50, 2, 8), new Vector3(4, 4, 1));
-            walled.skillLocator.special.variantIndex = 1;
-            walled.inputBank.skill4.down = true;
-            Game.Steps(29);
-            walled.inputBank.skill4.down = false;
+            HoldDraw(walled);
             Game.Steps(7);
             Assert.Equal(7.5f - 0.5f - 0.035f, walled.corePosition.z, 3);
         }
@@ -152,7 +156,7 @@ namespace TojiMod.Tests
             Target(new Vector3(0, 1, 3));
             Game.Keep(UnityEngine.Object.Instantiate(Game.Survivor.bodyPrefab)).transform.position = new Vector3(0, 1, 5);
             toji.inputBank.skill1.down = true;
-            Rig rig = toji.modelLocator.modelTransform.GetComponent<Rig>();
+            Rig rig = Game.RigOf(toji);
             Game.StepUntil(() => rig.action == "cut2");
             Game.StepUntil(() => toji.corePosition.z > 0, 40);
             // The ally's capsule, 5 ahead, stops the sweep of 0.94 of the radius 0.025 short.

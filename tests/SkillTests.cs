@@ -16,8 +16,7 @@ namespace TojiMod.Tests
     {
         public void Dispose() => Game.Clear();
 
-        static EntityState Weapon(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Weapon").state;
-        static Rig RigOf(CharacterBody body) => body.modelLocator.modelTransform.GetComponent<Rig>();
+        static EntityState Weapon(CharacterBody body) => Game.Weapon(body).state;
 
         [Fact]
         public void HeldPrimaryCutsThreeStepsAndCarriesOrLunges()
@@ -25,7 +24,7 @@ namespace TojiMod.Tests
             CharacterBody toji = Game.Spawn(new Vector3(0, 1, 0));
             CharacterBody enemy = Game.Enemy(new Vector3(0, 1, 3));
             enemy.healthComponent.health = 1000;
-            Rig rig = RigOf(toji);
+            Rig rig = Game.RigOf(toji);
             toji.inputBank.skill1.down = true;
             List<string> cuts = new List<string>();
             List<int> started = new List<int>(), landed = new List<int>();
