@@ -29,18 +29,22 @@ namespace TojiMod.Tests
 
         /// <summary>
         /// Every sound is replaced by a steady tone before the first one is loaded, so what is
-        /// played can be measured; the shipped placeholders are silent.
+        /// played can be measured; the shipped placeholders are silent. Each kind's tone has a
+        /// length of its own, so the kind played can be told from the samples.
         /// </summary>
         internal const short Tone = 12000;
-        internal const int ToneLength = 64;
+        internal static int ToneLength(int kind) => 64 + 16 * kind;
 
         static Game()
         {
             System.Console.SetOut(new Tee(System.Console.Out));
-            byte[] wave = new byte[44 + 2 * ToneLength];
-            for (int i = 44; i < wave.Length; i += 2) BitConverter.GetBytes(Tone).CopyTo(wave, i);
-            foreach (string sound in new[] { "silk-steel", "chain-catch", "cloud-break", "staff-draw", "katana-contact", "katana-air" })
-                File.WriteAllBytes(Path.Combine(Folder, sound + ".wav"), wave);
+            string[] sounds = { "silk-steel", "chain-catch", "cloud-break", "staff-draw", "katana-contact", "katana-air" };
+            for (int kind = 0; kind < sounds.Length; kind++)
+            {
+                byte[] wave = new byte[44 + 2 * ToneLength(kind)];
+                for (int i = 44; i < wave.Length; i += 2) BitConverter.GetBytes(Tone).CopyTo(wave, i);
+                File.WriteAllBytes(Path.Combine(Folder, sounds[kind] + ".wav"), wave);
+            }
             setenv("WAVEOUT_FILE", Played, 1);
             Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
             ContentManager.LoadContent();

@@ -109,12 +109,20 @@ namespace TojiMod.Tests
             {
                 Game.Block(new Vector3(0, -0.5f, 0), new Vector3(400, 1, 400));
                 CharacterBody diver = Game.Spawn(new Vector3(0, heights[i], 0), false);
-                CharacterBody below = Target(new Vector3(6, 1, 0));
-                diver.inputBank.aimDirection = Vector3.down;
+                CharacterBody below = Target(new Vector3(0, 1, 6));
+                // The first dive is aimed level at an enemy hidden behind a wall, so it is forced
+                // down along (0.90, -0.43, 0), 0.48 down for each 1 along.
+                if (i == 0)
+                {
+                    Target(new Vector3(10, 6, 0));
+                    Game.Block(new Vector3(5, 6, 0), new Vector3(1, 2, 4));
+                }
+                diver.inputBank.aimDirection = i == 0 ? Vector3.right : Vector3.down;
                 diver.inputBank.skill4.down = true;
                 Game.StepUntil(() => Taken(below) > 0);
                 // The dive bursts on the ground box, within 2.7 of it.
                 Assert.InRange(diver.corePosition.y, 0, 2.7f);
+                Assert.Equal(i == 0 ? (6 - diver.corePosition.y) / .48f : 0, diver.corePosition.x, 2);
                 dealt[i] = Taken(below);
                 Game.Clear();
             }

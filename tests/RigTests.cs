@@ -27,6 +27,7 @@ namespace TojiMod.Tests
             {
                 Rig rig = owner.GetComponentInChildren<Rig>(true);
                 Transform root = rig.transform.Find("Toji rig");
+                Assert.All(Model.bones, bone => Assert.Equal(bone.parent == "" ? root : Game.Bone(owner, bone.parent), Game.Bone(owner, bone.name).parent));
                 Assert.All(owner.GetComponentsInChildren<Renderer>(true).Where(renderer => !renderer.transform.IsChildOf(root)), renderer => Assert.True(renderer.forceRenderingOff));
                 Assert.Equal(Model.bones.Select(bone => bone.name).OrderBy(name => name),
                     root.GetComponentsInChildren<Transform>(true).Where(bone => bone != root && !bone.GetComponent<Light>()).Select(bone => bone.name).OrderBy(name => name));

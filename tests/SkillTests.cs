@@ -57,7 +57,7 @@ namespace TojiMod.Tests
             // Over the enemy now behind, the second finisher hits nothing and lunges at 34.
             Game.StepUntil(() => toji.characterMotor.velocity != Vector3.zero);
             Assert.Equal(new Vector3(0, 0, 34), toji.characterMotor.velocity);
-            Assert.Equal(3, damage.Count);
+            Assert.Equal(health, enemy.healthComponent.health);
 
             // One more cut leaves step 1 next, but after more than 1.1 s the steps begin at 0.
             toji.inputBank.skill1.down = false;
@@ -97,10 +97,11 @@ namespace TojiMod.Tests
             Game.Steps(1);
             Assert.IsType<Cut>(Weapon(toji));
             toji.inputBank.moveVector = Vector3.zero;
+            toji.inputBank.aimDirection = new Vector3(-1, 0, 0);
             toji.inputBank.skill3.down = true;
             Game.Steps(1);
             Assert.IsType<Dash>(Weapon(toji));
-            Assert.Equal(new Vector3(0, 0, 49), toji.characterMotor.velocity);
+            Assert.Equal(new Vector3(-49, 0, 0), toji.characterMotor.velocity);
             Assert.Equal(0, toji.skillLocator.utility.stock);
             toji.inputBank.skill1.down = toji.inputBank.skill2.down = toji.inputBank.skill3.down = false;
             Game.Steps(12);
@@ -115,6 +116,9 @@ namespace TojiMod.Tests
             CharacterBody toji = Game.Spawn(new Vector3(0, 6, 0), false);
             CharacterBody prey = Game.Enemy(new Vector3(0, 6, 2.6f));
             CharacterBody next = Game.Enemy(new Vector3(2, 7, 14));
+            // Nearer and closer to the aim, but hidden behind world.
+            Game.Enemy(new Vector3(-1, 6, 9));
+            Game.Block(new Vector3(-1.4f, 6, 5), new Vector3(2, 4, 1));
             prey.healthComponent.health = 1;
             Game.Steps(1);
             toji.skillLocator.utility.stock = 1;
@@ -148,7 +152,8 @@ namespace TojiMod.Tests
             remote.hasEffectiveAuthority = false;
             foreach (CharacterBody fighter in new[] { remote, own }) EntityStateMachine.FindByCustomName(fighter.gameObject, "Weapon").SetNextState(new Cut());
             Game.Steps(1);
-            Assert.Equal(2 * Game.ToneLength, Game.Sound(() =>
+            // The samples are katana-contact's (kind 4), not katana-air's.
+            Assert.Equal(2 * Game.ToneLength(4), Game.Sound(() =>
             {
                 victim.healthComponent.TakeDamage(1, remote.gameObject);
                 victim.healthComponent.TakeDamage(1, remote.gameObject);

@@ -29,7 +29,7 @@ namespace TojiMod.Tests
             // To the listener's right: the left channel is silent, the right gets the full level,
             // 0.74 / (1 + 225 / 450) of the tone.
             short[] stereo = Game.Sound(() => FX.Sound(source, 4));
-            Assert.Equal(2 * Game.ToneLength, stereo.Length);
+            Assert.Equal(2 * Game.ToneLength(4), stereo.Length);
             Assert.Equal(0, stereo[0]);
             Assert.Equal((short)(Game.Tone * (.74f / 1.5f)), stereo[1]);
             RoR2.Console.instance.FindConVar("volume_sfx").SetString("50");
@@ -38,9 +38,9 @@ namespace TojiMod.Tests
 
             // Twelve voices at most until the frame update releases the finished ones.
             Game.Steps(1);
-            Assert.Equal(12 * 2 * Game.ToneLength, Game.Sound(() => { for (int i = 0; i < 13; i++) FX.Sound(source, 0); }).Length);
+            Assert.Equal(12 * 2 * Game.ToneLength(0), Game.Sound(() => { for (int i = 0; i < 13; i++) FX.Sound(source, 0); }).Length);
             Game.Steps(1);
-            Assert.Equal(2 * Game.ToneLength, Game.Sound(() => FX.Sound(source, 0)).Length);
+            Assert.Equal(2 * Game.ToneLength(0), Game.Sound(() => FX.Sound(source, 0)).Length);
         }
     }
 }
