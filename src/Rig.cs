@@ -153,7 +153,7 @@ namespace TojiMod
       float phase = body ? progress : Mathf.Clamp01(((clock % 9f) - 0.7f) / 3f);
       // Defaults for idle and for actions that set no guard or arm values.
       float guard = 0, sword = 0, arm = -14f, fore = -4f, under = 6f;
-      if (move == "cross")
+      if (move == "cross" || move.StartsWith("cut"))
       {
         float reach = move == "cross" ? 1 : Mathf.SmoothStep(0, 1, Mathf.InverseLerp(move == "cut2" ? 0.19f : 0.13f, 0.27f, phase));
         guard = 0.77f;

@@ -103,14 +103,20 @@ namespace TojiMod.Tests
             float widest = 0;
             Vector3 blade = katana.up;
             float swung = 0;
+            // The cut's reach follows its phase and is full from .27, which the rig also writes
+            // to the staff links: (10, 0, -54 + 60 x reach).
+            Transform link = Game.Bone(body.gameObject, "staffLink1");
+            float unfolded = 180;
             for (int frame = 0; frame < 14; frame++)
             {
                 Game.Steps(1);
                 widest = Math.Max(widest, gap());
                 swung = Math.Max(swung, (float)(Math.Acos(Math.Min(1, Vector3.Dot(blade, katana.up))) * 180 / Math.PI));
+                unfolded = Math.Min(unfolded, Turn(Quaternion.Euler(10, 0, 6), link.localRotation));
             }
             Assert.True(widest > .77f);
             Assert.True(swung > 60);
+            Assert.True(unfolded < .1f);
             Game.Steps(10);
             Assert.True(katana.gameObject.activeSelf);
             Game.StepUntil(() => !katana.gameObject.activeSelf, 30);
