@@ -143,7 +143,7 @@ namespace TojiMod {
   internal static GameObject Attach(Transform handSword,Transform sheath){
    if(!attempted){
     attempted=true;
-    try{Load();}catch(Exception error){UnityEngine.Debug.LogWarning("Bakufu unavailable, using original katana. "+error.Message);}
+    try{Load();}catch(Exception error){Debug.LogWarning("Bakufu unavailable, using original katana. "+error.Message);}
    }
    if(!blade)return null;
    handSword.GetComponent<MeshFilter>().sharedMesh=blade;

@@ -53,8 +53,8 @@ public class Hook : Move {
  /// <summary>
  /// The write order here must match the read order in OnDeserialize.
  /// </summary>
- public override void OnSerialize(UnityEngine.Networking.NetworkWriter w) { base.OnSerialize(w); w.Write(hit); w.Write(point); w.Write(victim); w.Write(offset); }
- public override void OnDeserialize(UnityEngine.Networking.NetworkReader reader) { base.OnDeserialize(reader); hit = reader.ReadBoolean(); point = reader.ReadVector3(); victim = reader.ReadGameObject(); offset = reader.ReadVector3(); receivedCast = true; }
+ public override void OnSerialize(NetworkWriter w) { base.OnSerialize(w); w.Write(hit); w.Write(point); w.Write(victim); w.Write(offset); }
+ public override void OnDeserialize(NetworkReader reader) { base.OnDeserialize(reader); hit = reader.ReadBoolean(); point = reader.ReadVector3(); victim = reader.ReadGameObject(); offset = reader.ReadVector3(); receivedCast = true; }
  public override void Update() {
   base.Update(); if (!chain) return; Vector3 start = rig ? rig.Hand : characterBody.corePosition;
   // The chain tip moves from the hand to Target over 0.1 s. At age 0.05 it is halfway.

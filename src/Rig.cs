@@ -512,7 +512,7 @@ namespace TojiMod
           // Casts from 0.35 above the foot down 0.85, so ground up to 0.5 below is found; the
           // anchor sits 0.09 above the hit.
           if (Physics.Raycast(anchor + Vector3.up * 0.35f, Vector3.down, out RaycastHit ground, 0.85f,
-            RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
             anchor.y = ground.point.y + 0.09f;
           planted = true;
         }

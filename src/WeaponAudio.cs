@@ -98,7 +98,7 @@ namespace TojiMod
                 Voice voice = voices[i];
                 // Bit 1 is the done flag the device sets when the buffer finishes; voices without
                 // it stay queued.
-                if ((((Header)(Marshal.PtrToStructure(voice.header, typeof(Header)))).flags & 1u) == 0) continue;
+                if ((((Header)Marshal.PtrToStructure(voice.header, typeof(Header))).flags & 1u) == 0) continue;
                 // Unprepare comes before close and before freeing, since the device refers to the
                 // header until then.
                 waveOutUnprepareHeader(voice.device, voice.header, size);

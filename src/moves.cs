@@ -139,14 +139,14 @@ namespace TojiMod {
   Vector3 direction;
   Vector3 passDirection;
   float travelRemaining;
-  RoR2.BlastAttack.Result passHits;
+  BlastAttack.Result passHits;
   public override void OnEnter(){
    // A gap of more than 1.1 s since the last cut restarts at step 0. Otherwise the stored step is
    // used, and the next one is stored wrapping after 2.
-   base.OnEnter();index=UnityEngine.Time.time-fighter.lastCut>1.1f?0:fighter.combo;fighter.combo=(index+1)%3;fighter.lastCut=UnityEngine.Time.time;
+   base.OnEnter();index=Time.time-fighter.lastCut>1.1f?0:fighter.combo;fighter.combo=(index+1)%3;fighter.lastCut=Time.time;
    // Attack speed is floored at 0.1 so duration stays bounded; at attack speed 2 a light cut lasts
    // 0.1475 s.
-   duration=(index==2?.49f:.295f)/UnityEngine.Mathf.Max(.1f,attackSpeedStat);
+   duration=(index==2?.49f:.295f)/Mathf.Max(.1f,attackSpeedStat);
    direction=GetAimRay().direction;
    Pose("cut"+index,0);
   }
@@ -166,25 +166,25 @@ namespace TojiMod {
    base.Update();
    if(index==2){
     // Hold the held cast pose at damage; the decisive follow-through only begins after the impact.
-    float contactDuration=UnityEngine.Mathf.Ceil(duration*ContactPhase/UnityEngine.Time.fixedDeltaTime)*UnityEngine.Time.fixedDeltaTime;
+    float contactDuration=Mathf.Ceil(duration*ContactPhase/Time.fixedDeltaTime)*Time.fixedDeltaTime;
     // The render age of the first frame after the hit anchors the follow-through, which runs from
     // the phase to 1 over the remaining time; Max keeps the range non-empty.
     if(fired&&drawContactAge<0)drawContactAge=age;
-    float progress=fired?UnityEngine.Mathf.Lerp(ContactPhase,1,UnityEngine.Mathf.InverseLerp(drawContactAge,UnityEngine.Mathf.Max(duration,drawContactAge+.001f),age)):UnityEngine.Mathf.Min(ContactPhase-.001f,age/contactDuration*ContactPhase);
+    float progress=fired?Mathf.Lerp(ContactPhase,1,Mathf.InverseLerp(drawContactAge,Mathf.Max(duration,drawContactAge+.001f),age)):Mathf.Min(ContactPhase-.001f,age/contactDuration*ContactPhase);
     Pose("cut2",progress);
    }
-   else if(rig) Pose("cut"+index,fired?(UnityEngine.Time.frameCount==contactFrame?ContactPhase:UnityEngine.Mathf.Max(ContactPhase,age/duration)):UnityEngine.Mathf.Min(age/duration,ContactPhase-.001f));
+   else if(rig) Pose("cut"+index,fired?(Time.frameCount==contactFrame?ContactPhase:Mathf.Max(ContactPhase,age/duration)):Mathf.Min(age/duration,ContactPhase-.001f));
   }
   public override void FixedUpdate(){
    base.FixedUpdate();
    float progress=fixedAge/duration;bool contact=!fired&&progress>=ContactPhase;
    Pose("cut"+index,contact?ContactPhase:progress);
    if(contact){// Damage lands on the released pose, before the follow-through recovery.
-    fired=true;contactFrame=UnityEngine.Time.frameCount;
+    fired=true;contactFrame=Time.frameCount;
     // Light cuts hit 2.6 units ahead with 4.5 × damage in a 4.81 radius; the finisher hits 4.55
     // ahead with 9 × damage in a 6.5 radius.
-    UnityEngine.Vector3 impactPos=characterBody.corePosition+direction*(index==2?4.55f:2.6f);
-    RoR2.BlastAttack.Result result=Burst(impactPos,index==2?9:4.5f,index==2?6.5f:4.81f);
+    Vector3 impactPos=characterBody.corePosition+direction*(index==2?4.55f:2.6f);
+    BlastAttack.Result result=Burst(impactPos,index==2?9:4.5f,index==2?6.5f:4.81f);
     if(index==2&&isAuthority)BeginPass(result);
     FX.CutArc(characterBody.corePosition,direction,index,attackSpeedStat);
     // Copies without authority always play sound 5 here and get the hit sound through
@@ -203,23 +203,23 @@ namespace TojiMod {
   /// </summary>
   void BeginPass(BlastAttack.Result result){
    passDirection=direction;
-   if(isGrounded&&UnityEngine.Mathf.Abs(direction.y)<.65f)passDirection=UnityEngine.Vector3.ProjectOnPlane(direction,characterMotor.Motor.GroundingStatus.GroundNormal).normalized;
+   if(isGrounded&&Mathf.Abs(direction.y)<.65f)passDirection=Vector3.ProjectOnPlane(direction,characterMotor.Motor.GroundingStatus.GroundNormal).normalized;
    if(passDirection.sqrMagnitude<.5f)passDirection=direction;
    passHits=result;
    if(result.hitCount>0)
-    foreach(RoR2.BlastAttack.HitPoint p in result.hitPoints){
-     RoR2.HurtBox hurt=p.hurtBox;
+    foreach(BlastAttack.HitPoint p in result.hitPoints){
+     HurtBox hurt=p.hurtBox;
      if(!hurt||!hurt.healthComponent)continue;
-     RoR2.CharacterBody target=hurt.healthComponent.body;
+     CharacterBody target=hurt.healthComponent.body;
      if(!target)continue;
-     UnityEngine.Vector3 offset=target.corePosition-characterBody.corePosition;
-     float along=UnityEngine.Vector3.Dot(offset,passDirection);
-     UnityEngine.Vector3 lateral=offset-passDirection*along;
+     Vector3 offset=target.corePosition-characterBody.corePosition;
+     float along=Vector3.Dot(offset,passDirection);
+     Vector3 lateral=offset-passDirection*along;
      if(isGrounded)lateral.y=0;
      if(along<-.1f||lateral.magnitude>target.radius+characterBody.radius+1)continue;
-     travelRemaining=UnityEngine.Mathf.Max(travelRemaining,UnityEngine.Mathf.Min(12,along+target.radius+characterBody.radius+1.8f));
+     travelRemaining=Mathf.Max(travelRemaining,Mathf.Min(12,along+target.radius+characterBody.radius+1.8f));
     }
-   if(travelRemaining<=0)Fly(direction*34);else Fly(UnityEngine.Vector3.zero);
+   if(travelRemaining<=0)Fly(direction*34);else Fly(Vector3.zero);
   }
   /// <summary>
   /// Sweeps a capsule at 94% radius along the pass on the motor's collidable layers. It ignores its
@@ -229,16 +229,16 @@ namespace TojiMod {
   void AdvancePastTarget(float step){
    KinematicCharacterController.KinematicCharacterMotor motor=characterMotor.Motor;
    CapsuleCollider capsule=motor.Capsule;
-   UnityEngine.Vector3 center=capsule.transform.TransformPoint(capsule.center),up=capsule.transform.up;
+   Vector3 center=capsule.transform.TransformPoint(capsule.center),up=capsule.transform.up;
    float radius=capsule.radius*.94f;
-   UnityEngine.Vector3 offset=up*UnityEngine.Mathf.Max(0,capsule.height*.5f-capsule.radius);
+   Vector3 offset=up*Mathf.Max(0,capsule.height*.5f-capsule.radius);
    float allowed=step;
-   UnityEngine.RaycastHit[] hits=UnityEngine.Physics.CapsuleCastAll(center+offset,center-offset,radius,passDirection,step+.025f,motor.CollidableLayers,UnityEngine.QueryTriggerInteraction.Ignore);
-   foreach(UnityEngine.RaycastHit hit in hits){
-    if(hit.collider.transform.IsChildOf(transform)||UnityEngine.Vector3.Dot(hit.normal,passDirection)>-.025f)continue;
-    RoR2.CharacterBody body=hit.collider.GetComponentInParent<RoR2.CharacterBody>(); bool knownTarget=false;
-    if(body)foreach(RoR2.BlastAttack.HitPoint p in passHits.hitPoints)if(p.hurtBox&&p.hurtBox.healthComponent&&p.hurtBox.healthComponent.body==body){knownTarget=true;break;}
-    if(!knownTarget)allowed=UnityEngine.Mathf.Min(allowed,UnityEngine.Mathf.Max(0,hit.distance-.025f));
+   RaycastHit[] hits=Physics.CapsuleCastAll(center+offset,center-offset,radius,passDirection,step+.025f,motor.CollidableLayers,QueryTriggerInteraction.Ignore);
+   foreach(RaycastHit hit in hits){
+    if(hit.collider.transform.IsChildOf(transform)||Vector3.Dot(hit.normal,passDirection)>-.025f)continue;
+    CharacterBody body=hit.collider.GetComponentInParent<CharacterBody>(); bool knownTarget=false;
+    if(body)foreach(BlastAttack.HitPoint p in passHits.hitPoints)if(p.hurtBox&&p.hurtBox.healthComponent&&p.hurtBox.healthComponent.body==body){knownTarget=true;break;}
+    if(!knownTarget)allowed=Mathf.Min(allowed,Mathf.Max(0,hit.distance-.025f));
    }
    motor.SetPosition(motor.TransientPosition+passDirection*allowed,true);
   }
