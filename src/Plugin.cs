@@ -178,7 +178,7 @@ namespace TojiMod
                 "Slam for 3000%. Aim an aerial plunge for up to 5000% based on distance fallen."
             };
             Type[] states = { typeof(Cut), typeof(Hook), typeof(Dash), typeof(Slam) };
-            for (int index = 0; index < 4; index++)
+            for (int index = 0; index < slots.Length; index++)
             {
                 SkillDef skill = ScriptableObject.CreateInstance<SkillDef>();
                 skill.name = skill.skillName = "TojiSkill" + index;

@@ -117,7 +117,7 @@ namespace TojiMod {
     }
     FX.SoulTrail(start,end);FX.CutArc(end,direction,2,1);FX.Sound(gameObject,5);
    }
-   if(fixedAge>=.28f)End();
+   if(fixedAge>=wind+recovery)End();
   }
   /// <summary>
   /// Sweeps the character capsule against world geometry. Only surfaces facing against the motion
