@@ -152,15 +152,15 @@ namespace TojiMod
       // at 0 before 0.7 s and at 1 after 3.7 s.
       float phase = body ? progress : Mathf.Clamp01(((clock % 9f) - 0.7f) / 3f);
       // Defaults for idle and for actions that set no guard or arm values.
-      float guard = 0, sword = 0, arm = -14f, fore = -4f, under = 6f;
+      float guard = 0, sword = 0, elbow = -14f, twist = -4f, lean = 6f;
       if (move == "cross" || move.StartsWith("cut"))
       {
         float reach = move == "cross" ? 1 : Mathf.SmoothStep(0, 1, Mathf.InverseLerp(move == "cut2" ? 0.19f : 0.13f, 0.27f, phase));
         guard = 0.77f;
         sword = reach;
-        arm = -72f + 53f * reach;
-        fore = (move == "cut1" ? -1 : 1) * (-27f + 72f * reach);
-        under = 6 + 12 * reach;
+        elbow = -72f + 53f * reach;
+        twist = (move == "cut1" ? -1 : 1) * (-27f + 72f * reach);
+        lean = 6 + 12 * reach;
       }
       if (move == "spear")
       {
@@ -169,9 +169,9 @@ namespace TojiMod
         // thrust runs from 0 at phase 0.25 to 1 at about 0.583; SmoothStep clamps outside that
         // range.
         float thrust = Mathf.SmoothStep(0, 1, (phase - 0.25f) * 3);
-        arm = -8f - 23f * thrust;
-        fore = 30f - 21f * thrust;
-        under = 6 + 12 * thrust;
+        elbow = -8f - 23f * thrust;
+        twist = 30f - 21f * thrust;
+        lean = 6 + 12 * thrust;
       }
       if (move == "slam")
       {
@@ -181,20 +181,20 @@ namespace TojiMod
         sword = Mathf.SmoothStep(0, 1, Mathf.InverseLerp(0.48f, 0.8f, phase));
         float settle = Mathf.SmoothStep(0, 1, Mathf.InverseLerp(0.82f, 1, phase));
         guard = 0.48f + 0.52f * raise;
-        arm = -35f - 65f * raise + 87f * sword - 22f * settle;
-        under = 6 - 31 * raise + 65 * sword - 20 * settle;
-        fore = -4 - 30 * raise + 64 * sword - 19 * settle;
+        elbow = -35f - 65f * raise + 87f * sword - 22f * settle;
+        lean = 6 - 31 * raise + 65 * sword - 20 * settle;
+        twist = -4 - 30 * raise + 64 * sword - 19 * settle;
       }
       // The base pose for every move; the blocks below overwrite single joints for their own move.
-      R("torso", under + land * 10, fore, 0);
-      R("head", -under * 0.72f, 4, 0);
+      R("torso", lean + land * 10, twist, 0);
+      R("head", -lean * 0.72f, 4, 0);
       R("thigh1", -29 * gait - 6 * land, 0, 3);
       R("thigh-1", 29 * gait - 6 * land, 0, -3);
       R("shin1", Mathf.Max(0, 30 * gait) + land * 20, 0, 0);
       R("shin-1", Mathf.Max(0, -30 * gait) + land * 20, 0, 0);
       R("arm1", gait * 14 - guard * 75 + (move == "slam" ? -52 + 100 * sword : 0),
         -guard * 18, 8 - guard * 27 + sword * 36);
-      R("fore1", arm, 0, -guard * 14);
+      R("fore1", elbow, 0, -guard * 14);
       R("arm-1", -gait * 17 - (move == "slam" ? 65f * (1f - sword) : 0), 0, -9);
       R("fore-1", -17 - land * 8, 0, 0);
       if (move == "dash")
@@ -238,8 +238,8 @@ namespace TojiMod
         float wait = Mathf.Sin(clock * 2.15f);
         // The guarded idle fades out as pace rises from 0 to 3.
         float guarded = 1 - Mathf.Clamp01(pace / 3);
-        R("torso", under + 2 * wait * guarded + 15 * land, fore - 5 * guarded, 2f * guarded);
-        R("head", -under * 0.72f - wait * guarded, 6f * guarded, -guarded);
+        R("torso", lean + 2 * wait * guarded + 15 * land, twist - 5 * guarded, 2f * guarded);
+        R("head", -lean * 0.72f - wait * guarded, 6f * guarded, -guarded);
         R("arm1", gait * 14 - 13 * guarded, 0, 10 + 2 * wait * guarded);
         R("fore1", -18 - 16 * guarded, 0, 0);
         R("thigh1", -29 * gait - 32 * land, 0, 3);
@@ -478,9 +478,9 @@ namespace TojiMod
         if (jointName.StartsWith("shin")) angles.x += begins * 9;
         Quaternion stride = Quaternion.Slerp(authored, Quaternion.Euler(angles), weight);
         // The braking lean in degrees, scaled by braking.
-        float rearake = jointName == "torso" ? -8 : jointName == "head" ? 6 :
+        float brakeLean = jointName == "torso" ? -8 : jointName == "head" ? 6 :
           jointName.StartsWith("thigh") ? -18 : jointName.StartsWith("shin") ? 30 : 0;
-        bone.localRotation = stride * Quaternion.Euler(rearake * braking, 0, 0);
+        bone.localRotation = stride * Quaternion.Euler(brakeLean * braking, 0, 0);
       }
       // Each foot is planted while its stance runs.
       float planted = walking && facing > 0 && (action.Length == 0 || action.StartsWith("cut")) ? weight : 0;
