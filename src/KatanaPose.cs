@@ -273,11 +273,11 @@ namespace TojiMod {
             result.guard += new Vector3(-.19f, .06f, .2f) * Mathf.Sin(Mathf.PI * progress);
             result.blade = Quaternion.AngleAxis(219f * progress, Vector3.up) * clear.blade * Quaternion.AngleAxis(-16f * progress, Vector3.right);
             float settle = Ease(Segment(.945f, 1f, t));
-            float hips = Mathf.Sin(Mathf.PI * Segment(.8f, .95f, t));
+            float pulse = Mathf.Sin(Mathf.PI * Segment(.8f, .95f, t));
             // Crouch rises .15 over the whip, gains .13 with the hip pulse that peaks at t = .875,
             // and drops .25 while settling.
-            result.crouch = .95f - .15f * progress + .13f * hips - .25f * settle;
-            result.drive += .12f * hips - .2f * settle; result.heel *= 1f - .7f * Ease(Segment(.8f, .945f, t));
+            result.crouch = .95f - .15f * progress + .13f * pulse - .25f * settle;
+            result.drive += .12f * pulse - .2f * settle; result.heel *= 1f - .7f * Ease(Segment(.8f, .945f, t));
             result.torso.x -= 9f * settle; result.hip -= 4f * settle; result.blade = result.blade * Quaternion.AngleAxis(7f * settle, Vector3.up);
             return result;
         }
@@ -360,8 +360,8 @@ namespace TojiMod {
                 .17f * frame.drive * Mathf.Lerp(1f, .47f, moving));
             // Stagger rises at 5.5 per second and falls at 10, scaled like recovery; at the .75
             // floor a full step takes about .24 s.
-            float dampedStagger = frame.stagger > plantedStagger ? 5.5f : 10f;
-            plantedStagger = Mathf.MoveTowards(plantedStagger, frame.stagger, dampedStagger * Time.deltaTime * Mathf.Clamp(Mathf.Sqrt(speed), .75f, 1.7f));
+            float staggerRate = frame.stagger > plantedStagger ? 5.5f : 10f;
+            plantedStagger = Mathf.MoveTowards(plantedStagger, frame.stagger, staggerRate * Time.deltaTime * Mathf.Clamp(Mathf.Sqrt(speed), .75f, 1.7f));
             // The back foot steps forward, and the front heel lifts and turns, only when parked; a
             // full stride weight zeroes both.
             legs[1].Step(model, plantedStagger * parked, 0f, 0f);
@@ -372,24 +372,24 @@ namespace TojiMod {
             // fixed tilt.
             head.localRotation = Quaternion.Slerp(head.localRotation, Quaternion.Inverse(chest.rotation) * model.rotation * Quaternion.Euler(6f, -3f, 0f), frame.weight);
 
-            // Here saya is the world blade rotation and grip the hand rotation that holds it; the
+            // Here blade is the world blade rotation and grip the hand rotation that holds it; the
             // palm target sits .078 back along the blade axis from the guard.
-            Quaternion saya = model.rotation * frame.blade;
-            Quaternion grip = saya * flip;
-            Vector3 pin = model.TransformPoint(frame.guard);
-            Vector3 palmTarget = pin - saya * Vector3.up * .078f;
-            // despatch is the world shift that brings the palm target within arm reach (zero if it
+            Quaternion blade = model.rotation * frame.blade;
+            Quaternion grip = blade * flip;
+            Vector3 guardPoint = model.TransformPoint(frame.guard);
+            Vector3 palmTarget = guardPoint - blade * Vector3.up * .078f;
+            // shift is the world offset that brings the palm target within arm reach (zero if it
             // already is), weighted by grip. The guard always follows it. The mouth follows fully
-            // while the blade is sheathed; once drawn, commit runs from 1 at sort 0 to 0 at sort
-            // .06, so a blade well off the sheath axis leaves the sheath in place.
-            Vector3 despatch = right.ReachCorrection(palmTarget, grip) * frame.grip;
-            Vector3 balance = model.InverseTransformVector(despatch);
-            float sort = Vector3.Distance(frame.guard, frame.mouth + frame.saya * Vector3.up * frame.gap);
-            float commit = frame.gap < ClearGap - .001f ? 1f : Mathf.InverseLerp(.06f, 0f, sort);
-            frame.mouth += balance * commit;
-            frame.guard += balance;
+            // while the blade is sheathed; once drawn, commit runs from 1 at offAxis 0 to 0 at
+            // offAxis .06, so a blade well off the sheath axis leaves the sheath in place.
+            Vector3 shift = right.ReachCorrection(palmTarget, grip) * frame.grip;
+            Vector3 localShift = model.InverseTransformVector(shift);
+            float offAxis = Vector3.Distance(frame.guard, frame.mouth + frame.saya * Vector3.up * frame.gap);
+            float commit = frame.gap < ClearGap - .001f ? 1f : Mathf.InverseLerp(.06f, 0f, offAxis);
+            frame.mouth += localShift * commit;
+            frame.guard += localShift;
             // grip blends the palm from where the animation left it to the corrected target.
-            right.Reach(model, Vector3.Lerp(right.Palm, palmTarget + despatch, frame.grip),
+            right.Reach(model, Vector3.Lerp(right.Palm, palmTarget + shift, frame.grip),
                 Quaternion.Slerp(right.Rotation, grip, frame.grip));
             sheath.rotation = model.rotation * frame.saya;
             // Undoes the .02 added in Seated, so the sheath pivot sits .02 below the mouth point.
@@ -404,7 +404,7 @@ namespace TojiMod {
                 Quaternion.Slerp(left.Rotation, sheath.rotation * Quaternion.Euler(170f, 8f, 22f), frame.guide));
             // Sword is placed last, from the corrected guard; the corrected frame is stored as
             // last, so the next phase blends from what was shown.
-            sword.rotation = saya; sword.position = model.TransformPoint(frame.guard) - sword.up * guardY;
+            sword.rotation = blade; sword.position = model.TransformPoint(frame.guard) - sword.up * guardY;
             last = frame; return true;
         }
 
@@ -480,9 +480,9 @@ namespace TojiMod {
             internal void Restore(float crouch, Vector3 forward) {
                 Vector3 axis = (ankle - upper.position).normalized;
                 float upperLength = Vector3.Distance(upper.position, lower.position);
-                float foreLength = Vector3.Distance(lower.position, foot.position);
-                float reach = Mathf.Clamp(Vector3.Distance(ankle, upper.position), .01f, upperLength + foreLength - .00005f);
-                float along = (upperLength * upperLength - foreLength * foreLength + reach * reach) / (2f * reach);
+                float lowerLength = Vector3.Distance(lower.position, foot.position);
+                float reach = Mathf.Clamp(Vector3.Distance(ankle, upper.position), .01f, upperLength + lowerLength - .00005f);
+                float along = (upperLength * upperLength - lowerLength * lowerLength + reach * reach) / (2f * reach);
                 // Knee hint is the captured knee direction pushed forward by .32 × crouch, so
                 // deeper crouches bend the knee further forward.
                 Vector3 hint = Vector3.ProjectOnPlane(knee - upper.position + forward * crouch * .32f, axis).normalized;
