@@ -99,11 +99,11 @@ namespace TojiMod {
    // Surface.Material's texture.
    Vector2 uv=Surface.Shapes["sheath"].uv[0];
    for(int ring=0;ring<rings;ring++){
-    bool tip=ring>=sections.Length;
-    int section=tip?ring-sections.Length:sections.Length-1-ring;
+    bool inner=ring>=sections.Length;
+    int section=inner?ring-sections.Length:sections.Length-1-ring;
     Vector4 s=sections[section];
-    float inset=tip?.003f:0;
-    float hw=s.x-(tip&&section==sections.Length-1?.004f:0);
+    float inset=inner?.003f:0;
+    float along=s.x-(inner&&section==sections.Length-1?.004f:0);
     for(int i=0;i<ringVertices;i++){
      float angle=Mathf.PI*2*i/ringVertices,sine=Mathf.Sin(angle),cosine=Mathf.Cos(angle);
      int v=ring*ringVertices+i;
@@ -111,7 +111,7 @@ namespace TojiMod {
      // half-extent, against 71% for an ellipse.
      vertices[v]=new Vector3(
       s.y+(s.z-inset)*Mathf.Sign(sine)*Mathf.Sqrt(Mathf.Abs(sine)),
-      .02f-hw,
+      .02f-along,
       (s.w-inset)*Mathf.Sign(cosine)*Mathf.Sqrt(Mathf.Abs(cosine)));
      uvs[v]=uv;
      // The last ring has no ring after it, so it adds vertices but no side quads.

@@ -52,9 +52,9 @@ namespace TojiMod {
    if(rig)tip=rig.Projectile(transform);
   }
   public void Draw(Vector3 a,Vector3 b,float age){
-   // Slack (grace) is 0.34 up to age 0.08 and falls to 0 by 0.22. For a 3.1-unit span at full
+   // Slack is 0.34 up to age 0.08 and falls to 0 by 0.22. For a 3.1-unit span at full
    // slack, each segment's rest length is 3.1 × 1.34 / 31 ≈ 0.134 instead of 0.1.
-   float rest=Vector3.Distance(a,b),grace=Mathf.Lerp(.34f,0,Mathf.Clamp01((age-.08f)/.14f)),segment=rest*(1+grace)/(count-1);
+   float span=Vector3.Distance(a,b),slack=Mathf.Lerp(.34f,0,Mathf.Clamp01((age-.08f)/.14f)),segment=span*(1+slack)/(count-1);
    // The first call lays points on a straight line with previous equal to points, so the chain
    // starts with no velocity.
    if(!seeded){
@@ -77,19 +77,19 @@ namespace TojiMod {
     points[0]=a;
     points[count-1]=b;
     for(int i=0;i<count-1;i++){
-     Vector3 delta2=points[i+1]-points[i];
-     float distance=delta2.magnitude;
+     Vector3 segmentVector=points[i+1]-points[i];
+     float distance=segmentVector.magnitude;
      if(distance<.0001f)continue;
-     Vector3 correction=delta2*(1-segment/distance);
+     Vector3 correction=segmentVector*(1-segment/distance);
      if(i>0)points[i]+=correction*.5f;
      if(i+1<count-1)points[i+1]-=correction*.5f;
     }
    }
    for(int i=0;i<count;i++){
     float d=i/(float)(count-1);
-    // Blends toward the straight line by grace × 2.5: 85% simulated at full slack and fully
+    // Blends toward the straight line by slack × 2.5: 85% simulated at full slack and fully
     // straight at zero slack. The simulation keeps running underneath.
-    points[i]=Vector3.Lerp(Vector3.Lerp(a,b,d),points[i],grace*2.5f);
+    points[i]=Vector3.Lerp(Vector3.Lerp(a,b,d),points[i],slack*2.5f);
    }
    points[0]=a;points[count-1]=b;
    for(int i=0;i<count-1;i++){

@@ -49,9 +49,9 @@ namespace TojiMod {
                 // looked up again.
                 if (!lobby) lobby = Object.FindObjectOfType<CharacterSelectController>();
                 if (!lobby) continue;
-                Transform bounds = lobby.transform.root.Find("SafeArea");
-                if (!bounds) continue;
-                bounds.GetComponentsInChildren(false, images);
+                Transform safeArea = lobby.transform.root.Find("SafeArea");
+                if (!safeArea) continue;
+                safeArea.GetComponentsInChildren(false, images);
                 foreach (Image image in images) {
                     // Skips images without a sprite and ones already tinted, so repeated polls add
                     // no duplicates.
